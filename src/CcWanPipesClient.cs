@@ -595,7 +595,7 @@ namespace CcWanPipesClientLib
             }
             catch (Exception est)
             {
-                HandleError(string.Format(CultureInfo.CurrentCulture, Resources.ERR_CCRC_START, est.Message));
+                HandleError(string.Format(CultureInfo.CurrentCulture, Resources.ERR_CCRC_START, est.Message, ccrcDirectory + "\\" + ccrcProc.StartInfo.FileName));
 
                 Trace.WriteLine(est.ToString());
                 return;
@@ -800,6 +800,8 @@ namespace CcWanPipesClientLib
                 return null;
             }
         }
+
+        private delegate string SendRequestDelegate(string mname, object[] mparams, bool showProgress);
 
         private string SendRequestAsync(string mname, object[] mparams,
                                               bool showProgress)

@@ -2,6 +2,8 @@ using System;
 
 namespace CcWanPipesClientLib
 {
+    public delegate void PipesRequestEventHandler(object sender, PipesRequestEventArgs e);
+
     /// <summary>
     /// Raised before each request is written; the caption is the localized status message formatted
     /// with the remote method name.

@@ -2,6 +2,8 @@ using System;
 
 namespace CcWanPipesClientLib
 {
+    public delegate void PipesResponseEventHandler(object sender, PipesResponseEventArgs e);
+
     /// <summary>
     /// Raised after each request completes; the string is empty if the process exited first.
     /// </summary>
