@@ -78,13 +78,18 @@ namespace CcWanPipesClientLib.Tests
             try
             {
                 new CcWanPipesClient(this, ref useTaskAssociation, m_dir, false);
+                Assert.False(useTaskAssociation);
+
+                useTaskAssociation = true;
+                client = new CcWanPipesClient(this, ref useTaskAssociation, m_dir, true);
+                Assert.True(useTaskAssociation);
+                Assert.Equal(new[] { true }, client.Checkout(0, new[] { m_file }, true));
             }
             finally
             {
                 File.Move(ini + ".away", ini);
             }
-            Assert.False(useTaskAssociation);
-            Assert.Equal(Resources.ERR_CONFIG_FILE_FAULT, m_errors[1]);
+            Assert.Equal(new[] { Resources.ERR_TASK_PROVIDER_DOESNT_EXIST, Resources.ERR_CONFIG_FILE_FAULT }, m_errors);
         }
 
         [Fact]
