@@ -32,7 +32,7 @@ namespace CcWanPipesClientLib
         string m_taskProviderPath;
         bool m_bUseTaskAssociation;
         
-        private static ManualResetEvent manualResetEvent =
+        private ManualResetEvent manualResetEvent =
              new ManualResetEvent(false);
 
         /// <summary>
@@ -753,10 +753,10 @@ namespace CcWanPipesClientLib
             SendRequestDelegate d = new SendRequestDelegate(SendRequestAsync);
 
             m_isWaiting = true;
+            manualResetEvent.Reset();
             IAsyncResult r = d.BeginInvoke(lastName, mparams, showProgress, new AsyncCallback(Callback), null);
 
-            // The static event is never reset, so after the first signal later waits return at
-            // once. It is also shared by every instance of this class.
+            // Set by Callback when the worker finishes, or by m_listenerProc_Exited.
             manualResetEvent.WaitOne();
             var response = string.Empty;
 

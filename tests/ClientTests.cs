@@ -248,6 +248,19 @@ namespace CcWanPipesClientLib.Tests
             Assert.Null(client.Checkout(0, new[] { m_file }, true));
             Assert.Null(client.GetLocalViews(0));
             Assert.Equal(new[] { Resources.ERR_CCRC_TERMINATED }, m_errors);
+
+            // An explorer that quits before it opens the pipes ends the pending request.
+            string eclipse = Path.Combine(m_dir, "eclipse.exe");
+            File.WriteAllText(eclipse, "#!/bin/sh\nsleep 1\n");
+            Process.Start("chmod", "+x " + eclipse).WaitForExit();
+            bool useTaskAssociation = true;
+            client = new CcWanPipesClient(this, ref useTaskAssociation, m_dir, false);
+            bool[] result = { };
+            var request = new System.Threading.Thread(() => result = client.Checkout(0, new[] { m_file }, true));
+            request.Start();
+            Assert.True(request.Join(20000));
+            Assert.Null(result);
+            Assert.Equal(new[] { Resources.ERR_CCRC_TERMINATED, Resources.ERR_CCRC_TERMINATED }, m_errors);
         }
 
         [Fact]
