@@ -226,7 +226,7 @@ namespace CcWanPipesClientLib
         /// <summary>
         /// With both pipes connected the explorer is asked to shut down through the normal request
         /// path; otherwise the process is killed if still running. Any exception is swallowed so
-        /// the pipes are always disconnected.
+        /// the pipes are always disconnected. After a failed start there are no pipes: false.
         /// </summary>
         public bool ShutDownServer(int dialogOwnerHwnd)
         {
@@ -247,7 +247,7 @@ namespace CcWanPipesClientLib
             catch
             { }
 
-            return m_requestPipe.Disconnect() && m_responsePipe.Disconnect();
+            return m_requestPipe != null && m_requestPipe.Disconnect() && m_responsePipe.Disconnect();
 
         }
 

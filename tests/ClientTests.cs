@@ -230,6 +230,7 @@ namespace CcWanPipesClientLib.Tests
             var client = new CcWanPipesClient(this, ref useTaskAssociation, m_dir, false);
 
             Assert.Null(client.Checkout(0, new[] { m_file }, true));
+            Assert.False(client.ShutDownServer(0));
             client.ViewExplorer();
 
             Assert.Equal(2, m_errors.Count);
