@@ -783,7 +783,7 @@ namespace CcWanPipesClientLib
                 if (faultResponse != null)
                 {
                     string faultmessage = (string)faultResponse["faultString"];
-                    m_errorHandler.HandleError(string.Format(CultureInfo.CurrentCulture, Resources.ERR_FAULT, lastName, faultmessage));
+                    HandleError(string.Format(CultureInfo.CurrentCulture, Resources.ERR_FAULT, lastName, faultmessage));
                 }
 
                 return returnObject;
@@ -793,7 +793,7 @@ namespace CcWanPipesClientLib
                 // Any deserialization failure is treated as the explorer having terminated and
                 // blocks every later request.
                 m_isWaiting = true;
-                m_errorHandler.HandleError(Resources.ERR_CCRC_TERMINATED);
+                HandleError(Resources.ERR_CCRC_TERMINATED);
 
                 Trace.WriteLine(est.ToString());
 
