@@ -69,7 +69,7 @@ namespace CcWanPipesClientLib
                     bUseTaskAssociation = false;   // wrong ccvsrtcintegration.ini or not found
                     HandleError(Resources.ERR_CONFIG_FILE_FAULT);
                 }
-                else if (!File.Exists(taskProviderPath + "\\eclipse.exe"))
+                else if (!File.Exists(taskProviderPath + "\\" + StringConstants.ECLIPSE_EXECUTABLE))
                 {
                     bUseTaskAssociation = false;   // wrong path for eclipse.exe
                     HandleError(Resources.ERR_TASK_PROVIDER_DOESNT_EXIST);
@@ -80,13 +80,13 @@ namespace CcWanPipesClientLib
             m_taskProviderPath    = taskProviderPath;
             
             m_listenerProc.StartInfo.FileName = bUseTaskAssociation ?
-                    "eclipse.exe" : "ctexplorer.exe";
+                    StringConstants.ECLIPSE_EXECUTABLE : StringConstants.CCRC_EXECUTABLE;
             
             string args = string.Empty;
             var oldCurrentDPath = Directory.GetCurrentDirectory();
 
             // The UI culture is passed in Eclipse form, e.g. "en-US" becomes "-nl en_US".
-            args += "-nl ";  // language
+            args += StringConstants.LANG_ARG;  // language
             args += CultureInfo.CurrentUICulture.Name.Replace('-', '_');            
 
             // if integrated with the Task Providers, we need this parameter - except
@@ -95,7 +95,7 @@ namespace CcWanPipesClientLib
 
             if (bUseTaskAssociation && !bIsTaskProvider64bitProc)
             { 
-                args += string.Format(" --launcher.ini \"{0}\"", m_LaunchConfigurationFile);
+                args += string.Format(StringConstants.LAUNCH_ARGS, m_LaunchConfigurationFile);
             }
 
             args += " -nosplash";  // do not show the CCRC splash screen
@@ -115,7 +115,7 @@ namespace CcWanPipesClientLib
 
             // Everything after -vmargs goes to the JVM, so the pipe names must stay last on the
             // command line.
-            args += string.Format(" -vmargs -Dcom.ibm.rational.team.client.integration.inputpipe={0} -Dcom.ibm.rational.team.client.integration.outputpipe={1}",
+            args += string.Format(StringConstants.LISTENER_VM_ARGS,
                            requestName, responseName);
 
             m_listenerProc.StartInfo.Arguments = args;
@@ -583,7 +583,7 @@ namespace CcWanPipesClientLib
             Process ccrcProc = new Process();
 
             ccrcProc.StartInfo.FileName = m_bUseTaskAssociation ?
-                     "eclipse.exe" : "ctexplorer.exe";
+                     StringConstants.ECLIPSE_EXECUTABLE : StringConstants.CCRC_EXECUTABLE;
 
             var oldCurrentDPath = Directory.GetCurrentDirectory();
             string ccrcDirectory = m_bUseTaskAssociation ? m_taskProviderPath

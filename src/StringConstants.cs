@@ -1,8 +1,9 @@
 namespace CcWanPipesClientLib
 {
     /// <summary>
-    /// Some of these fragments are repeated as literals in CcWanPipesClient rather than referenced,
-    /// so a change here may not reach the command line.
+    /// PRODUCT_ARGS and CONFIG_OVERRIDE_ARG are repeated in CcWanPipesClient as literals, one
+    /// argument a line, rather than referenced, so a change to them here does not reach the
+    /// command line.
     /// </summary>
     public class StringConstants
     {
