@@ -26,7 +26,7 @@ namespace CcWanPipesClientLib
 
         private Process m_listenerProc;
 
-        private string m_Current;
+        private string m_uiCultureName;
 
         string m_LaunchConfigurationFile;
         string m_taskProviderPath;
@@ -83,7 +83,7 @@ namespace CcWanPipesClientLib
                     StringConstants.ECLIPSE_EXECUTABLE : StringConstants.CCRC_EXECUTABLE;
             
             string args = string.Empty;
-            var oldCurrentDPath = Directory.GetCurrentDirectory();
+            var oldCurrentDirectory = Directory.GetCurrentDirectory();
 
             // The UI culture is passed in Eclipse form, e.g. "en-US" becomes "-nl en_US".
             args += StringConstants.LANG_ARG;  // language
@@ -122,7 +122,7 @@ namespace CcWanPipesClientLib
 
             // Saved so the worker thread in SendRequestAsync can take on the caller's UI culture
             // when it formats the progress caption.
-            m_Current = CultureInfo.CurrentUICulture.Name;
+            m_uiCultureName = CultureInfo.CurrentUICulture.Name;
 
             // The executable is named without a path, so the working directory is switched to its
             // folder before Start and restored in the finally block whether or not Start succeeds.
@@ -151,7 +151,7 @@ namespace CcWanPipesClientLib
             }
             finally
             {
-                Directory.SetCurrentDirectory(oldCurrentDPath);
+                Directory.SetCurrentDirectory(oldCurrentDirectory);
             }
 
             if (m_isWaiting == false)
@@ -585,7 +585,7 @@ namespace CcWanPipesClientLib
             ccrcProc.StartInfo.FileName = m_bUseTaskAssociation ?
                      StringConstants.ECLIPSE_EXECUTABLE : StringConstants.CCRC_EXECUTABLE;
 
-            var oldCurrentDPath = Directory.GetCurrentDirectory();
+            var oldCurrentDirectory = Directory.GetCurrentDirectory();
             string ccrcDirectory = m_bUseTaskAssociation ? m_taskProviderPath
                                                      : GetCCRCDirectory();
             Directory.SetCurrentDirectory(ccrcDirectory);
@@ -602,7 +602,7 @@ namespace CcWanPipesClientLib
             }
             finally
             {
-                Directory.SetCurrentDirectory(oldCurrentDPath);
+                Directory.SetCurrentDirectory(oldCurrentDirectory);
             }
         }
 
@@ -812,7 +812,7 @@ namespace CcWanPipesClientLib
             if (RequestEvent != null)
             {
                 // Runs on a thread-pool thread, which does not inherit the caller's UI culture.
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(m_Current, false);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(m_uiCultureName, false);
 
                 var caption = string.Format(CultureInfo.CurrentUICulture, Resources.IDS_STATUS_MSG, mname);
                 RequestEvent(this, new PipesRequestEventArgs(request, caption, showProgress));
